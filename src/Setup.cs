@@ -586,7 +586,7 @@ sealed class Setup : Form
                     // Rejects rooted or duplicate paths, empty segments, segments with trailing
                     // spaces or dots, and invalid characters. It also rejects any path that does
                     // not resolve strictly inside Game, so a name like ..\x fails.
-                    if (c.Length != 4 || Path.IsPathRooted(name) || !names.Add(name) || name.Split('\\').Any(x => x.Length == 0 || x != x.TrimEnd(' ', '.') || x.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) || !Path.GetFullPath(Path.Combine(Game, name)).StartsWith(Game + "\\", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException();
+                    if (c.Length != 4 || Path.IsPathRooted(name) || !names.Add(name) || name.Split('\\').Any(x => x.Length == 0 || x != x.TrimEnd(' ', '.') || x.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) || !Path.GetFullPath(Path.Combine(Game, name)).StartsWith(Game + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException();
                     entry.Name = name;
                     files.Add(entry);
                     installSize = checked(installSize + entry.Bytes);
@@ -756,10 +756,12 @@ sealed class Setup : Form
     static string Destination(string input)
     {
         string value = input.Trim().Trim('"').Replace('/', '\\');
+        // Where paths have no drive (VolumeSeparatorChar is '/'), a rooted path counts as on drive C:.
+        if (Path.VolumeSeparatorChar == '/' && value.StartsWith("\\")) value = "C:" + value;
         if (value.Length < 2 || !char.IsLetter(value[0]) || value[1] != ':' || (value.Length > 2 && value[2] != '\\')) throw new IOException("드라이브 또는 전체 경로를 입력하세요.  예) D:\\Games");
         if (value.Length == 2) value += "\\";
         foreach (string part in value.Substring(3).Split('\\')) if (part.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || part.EndsWith(".") || part.EndsWith(" ")) throw new IOException("폴더 이름을 확인해 주세요.");
-        string full = Path.GetFullPath(value);
+        string full = Path.GetFullPath(Path.VolumeSeparatorChar == '/' ? value.Substring(2) : value);
         // Trailing separators are trimmed, except on a bare drive root such as D:\, whose file
         // name is empty.
         if (full.Length > 3) full = full.TrimEnd('\\');
