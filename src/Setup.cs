@@ -69,7 +69,11 @@ sealed class Setup : Form
 
     const string Product = "리베라";
     const string RegKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\LiberaOnline";
-    const string BaseUrl = "https://downloads.example/download/data/";
+    /// <summary>
+    /// The environment variable LIBERA_DATA_URL, when set, points downloads elsewhere; the
+    /// uninstaller copy in the root runs without a .config beside it.
+    /// </summary>
+    static string BaseUrl => Environment.GetEnvironmentVariable("LIBERA_DATA_URL") ?? "https://downloads.example/download/data/";
     const string InstallMarker = "LiberaOnline-Client-1";
     /// <summary>
     /// Also used as the uninstaller source that Register copies into the install root.
@@ -367,7 +371,7 @@ sealed class Setup : Form
         // With remove set, a missing link means there is nothing to do.
         string link = Link(folder);
         if (remove && !File.Exists(link)) return;
-        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+        dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
         dynamic shortcut = shell.CreateShortcut(link);
         // A link that points somewhere other than this launcher is left alone. The exception is a
         // create call where the link points to the launcher of the previously registered install,

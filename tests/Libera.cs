@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 // Setup keeps its state in static fields, so the tests run one at a time.
@@ -30,4 +34,37 @@ static class Libera
     public static object Get(string field, object target = null) => Setup.GetField(field, Any).GetValue(target);
 
     public static void Set(string field, object value) => Setup.GetField(field, Any).SetValue(null, value);
+
+    public const string Entry = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\LiberaOnline";
+
+    /// <summary>
+    /// Chooses the folder and installs as the window does, with the shortcut box ticked.
+    /// </summary>
+    public static string Install(string folder, CancellationToken ct = default(CancellationToken), Action<string> status = null)
+    {
+        Set("maintenance", false);
+        Set("repair", false);
+        Call("ReadCatalog");
+        Set("previous", Call("Registered"));
+        Set("root", Call("ValidateDestination", folder));
+        Call("Install", new Action<int, string>((value, text) => status?.Invoke(text)), ct, true);
+        return (string)Get("root");
+    }
+
+    /// <summary>
+    /// Clicks the buttons of the message boxes that come up, in turn, as a user would.
+    /// </summary>
+    public static void Answer(params string[] buttons)
+    {
+        new Thread(() =>
+        {
+            foreach (string text in buttons)
+                for (Button button = null; button == null; Thread.Sleep(100))
+                {
+                    try { button = Application.OpenForms.Cast<Form>().SelectMany(f => f.Controls.OfType<Button>()).FirstOrDefault(b => b.Text == text && b.Visible); }
+                    catch (InvalidOperationException) { }
+                    if (button != null) button.Invoke(new Action(button.PerformClick));
+                }
+        }) { IsBackground = true }.Start();
+    }
 }
