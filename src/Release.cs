@@ -59,7 +59,8 @@ internal sealed class Release
         // A missing or unparsable file leaves the minimum at 0, since TryParse sets it to 0 on
         // failure.
         string serialPath = Path.Combine(root, ".release"); long minimum = 0; if (File.Exists(serialPath)) long.TryParse(File.ReadAllText(serialPath), out minimum);
-        HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://updates.example/download/update.txt"); request.AllowAutoRedirect = false; request.Timeout = 12000; request.ReadWriteTimeout = 12000; request.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
+        // The environment variable LIBERA_UPDATE_URL, when set, points at another notice.
+        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("LIBERA_UPDATE_URL") ?? "https://updates.example/download/update.txt"); request.AllowAutoRedirect = false; request.Timeout = 12000; request.ReadWriteTimeout = 12000; request.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
         using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
         using (StreamReader reader = new StreamReader(response.GetResponseStream(), new UTF8Encoding(false, true))) {
             // The buffer is one character over the limit, so filling it means the response is too
