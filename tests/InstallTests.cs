@@ -6,28 +6,11 @@ using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
-public class InstallTests : IDisposable
+public class InstallTests : Sandbox
 {
-    readonly Site site = new Site();
-    readonly string home = Site.Temp();
     // Mono puts the Start-menu link in the working folder.
     string StartLink => Path.Combine(home, "리베라.lnk");
     string DesktopLink => Path.Combine(home, "Desktop", "리베라.lnk");
-
-    public InstallTests()
-    {
-        Environment.CurrentDirectory = home;
-        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(home, "Desktop"));
-        Registry.CurrentUser.DeleteSubKey(Libera.Entry, false);
-    }
-
-    public void Dispose()
-    {
-        Registry.CurrentUser.DeleteSubKey(Libera.Entry, false);
-        site.Dispose();
-        Environment.CurrentDirectory = Path.GetTempPath();
-        Directory.Delete(home, true);
-    }
 
     static string Hash(string path)
     {

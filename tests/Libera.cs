@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using Microsoft.Win32;
 using Xunit;
 
 // Setup keeps its state in static fields, so the tests run one at a time.

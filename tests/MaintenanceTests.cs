@@ -3,29 +3,16 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using Microsoft.Win32;
 using Xunit;
 
-public class MaintenanceTests : IDisposable
+public class MaintenanceTests : Sandbox
 {
     static readonly Type Release = Libera.Program.GetType("Release");
-    readonly Site site = new Site();
-    readonly string home = Site.Temp();
     readonly string root;
 
     public MaintenanceTests()
     {
-        Environment.CurrentDirectory = home;
-        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(home, "Desktop"));
         root = Libera.Install(Path.Combine(home, "Games"));
-    }
-
-    public void Dispose()
-    {
-        Registry.CurrentUser.DeleteSubKey(Libera.Entry, false);
-        site.Dispose();
-        Environment.CurrentDirectory = Path.GetTempPath();
-        Directory.Delete(home, true);
     }
 
     /// <summary>
@@ -66,12 +53,7 @@ public class MaintenanceTests : IDisposable
     public void UpdateDownloadsOnlyTheChangedBlocks()
     {
         string game = Site.Temp(), old = Blocks(Notice);
-        foreach (string file in Directory.GetFiles(Path.Combine(Libera.Out, "game"), "*", SearchOption.AllDirectories))
-        {
-            string copy = game + file.Substring(Path.Combine(Libera.Out, "game").Length);
-            Directory.CreateDirectory(Path.GetDirectoryName(copy));
-            File.Copy(file, copy);
-        }
+        Site.Copy(Path.Combine(Libera.Out, "game"), game);
         File.AppendAllText(Path.Combine(game, "Libera.xaml"), "<!-- serial 2 -->\n");
         Assert.Equal(0, Assembly.Load("Publisher").EntryPoint.Invoke(null, new object[] { new[] { game, "2", site.Folder } }));
         int before = site.Fetched().Count;

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Microsoft.Win32;
 
 /// <summary>
 /// A copy of out/site served by python3's http.server on a free loopback port, with the installer's
@@ -19,12 +20,7 @@ sealed class Site : IDisposable
 
     public Site()
     {
-        foreach (string file in Directory.GetFiles(Path.Combine(Libera.Out, "site"), "*", SearchOption.AllDirectories))
-        {
-            string copy = Folder + file.Substring(Path.Combine(Libera.Out, "site").Length);
-            Directory.CreateDirectory(Path.GetDirectoryName(copy));
-            File.Copy(file, copy);
-        }
+        Copy(Path.Combine(Libera.Out, "site"), Folder);
         TcpListener free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
         int port = ((IPEndPoint)free.LocalEndpoint).Port;
@@ -46,6 +42,16 @@ sealed class Site : IDisposable
         return folder;
     }
 
+    public static void Copy(string from, string to)
+    {
+        foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+        {
+            string copy = to + file.Substring(from.Length);
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(file, copy);
+        }
+    }
+
     /// <summary>
     /// The hashes of the blocks asked for so far, once for every request.
     /// </summary>
@@ -61,5 +67,30 @@ sealed class Site : IDisposable
         server.Kill();
         server.WaitForExit();
         Directory.Delete(Folder, true);
+    }
+}
+
+/// <summary>
+/// A served site and a working folder of its own, which also takes the desktop link; the uninstall
+/// entry is removed before and after.
+/// </summary>
+public abstract class Sandbox : IDisposable
+{
+    internal readonly Site site = new Site();
+    protected readonly string home = Site.Temp();
+
+    protected Sandbox()
+    {
+        Environment.CurrentDirectory = home;
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(home, "Desktop"));
+        Registry.CurrentUser.DeleteSubKey(Libera.Entry, false);
+    }
+
+    public void Dispose()
+    {
+        Registry.CurrentUser.DeleteSubKey(Libera.Entry, false);
+        site.Dispose();
+        Environment.CurrentDirectory = Path.GetTempPath();
+        Directory.Delete(home, true);
     }
 }
