@@ -8,7 +8,7 @@ public class CatalogTests
 {
     static string Embedded()
     {
-        using (StreamReader reader = new StreamReader(Libera.Program.GetManifestResourceStream("Catalog"))) return reader.ReadToEnd();
+        using (StreamReader reader = new StreamReader((Stream)Libera.Call("Resource", "Catalog"))) return reader.ReadToEnd();
     }
 
     [Fact]

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using Microsoft.Win32;
 using Xunit;
@@ -12,10 +11,7 @@ public class InstallTests : Sandbox
     string StartLink => Path.Combine(home, "리베라.lnk");
     string DesktopLink => Path.Combine(home, "Desktop", "리베라.lnk");
 
-    static string Hash(string path)
-    {
-        using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(path))).Replace("-", "");
-    }
+    static string Hash(string path) => (string)Libera.Call("Digest", path);
 
     static string[][] Files => File.ReadAllLines(Path.Combine(Libera.Out, "site", "catalog.txt")).Where(l => l.StartsWith("F|")).Select(l => l.Split('|')).ToArray();
 

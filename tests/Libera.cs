@@ -34,7 +34,7 @@ static class Libera
 
     public static void Set(string field, object value) => Setup.GetField(field, Any).SetValue(null, value);
 
-    public const string Entry = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\LiberaOnline";
+    public static readonly string Entry = (string)Get("RegKey");
 
     /// <summary>
     /// Chooses the folder and installs as the window does, with the shortcut box ticked.

@@ -33,7 +33,7 @@ public class MaintenanceTests : Sandbox
 
     string Notice => File.ReadAllText(Path.Combine(site.Folder, "update.txt"));
 
-    static string Blocks(string catalog) => string.Join("\n", catalog.Split('\n').Where(row => row.StartsWith("B|")).Select(row => row.Split('|')[1]));
+    static string[] Blocks(string catalog) => catalog.Split('\n').Where(row => row.StartsWith("B|")).Select(row => row.Split('|')[1]).ToArray();
 
     [Fact]
     public void RepairMendsTheDamagedFileFromLocalData()
@@ -44,7 +44,7 @@ public class MaintenanceTests : Sandbox
         Assert.Equal("복구 완료   ·   1개 파일 복구", Maintain(true));
         Assert.Equal(good, File.ReadAllText(client));
         int fetched = site.Fetched().Count - before;
-        Assert.InRange(fetched, 1, Blocks(Notice).Split('\n').Length - 1);
+        Assert.InRange(fetched, 1, Blocks(Notice).Length - 1);
         Assert.Equal("무결성 검사 완료   ·   7개 파일 모두 정상", Maintain(true));
         Assert.Equal(before + fetched, site.Fetched().Count);
     }
@@ -52,15 +52,16 @@ public class MaintenanceTests : Sandbox
     [Fact]
     public void UpdateDownloadsOnlyTheChangedBlocks()
     {
-        string game = Site.Temp(), old = Blocks(Notice);
+        string game = Site.Temp();
+        string[] old = Blocks(Notice);
         Site.Copy(Path.Combine(Libera.Out, "game"), game);
         File.AppendAllText(Path.Combine(game, "Libera.xaml"), "<!-- serial 2 -->\n");
         Assert.Equal(0, Assembly.Load("Publisher").EntryPoint.Invoke(null, new object[] { new[] { game, "2", site.Folder } }));
         int before = site.Fetched().Count;
         Assert.StartsWith("업데이트 완료", Maintain(false));
-        string[] changed = Blocks(Notice).Split('\n').Except(old.Split('\n')).ToArray();
-        Assert.NotEmpty(site.Fetched().Skip(before));
-        Assert.All(site.Fetched().Skip(before), hash => Assert.Contains(hash, changed));
+        string[] changed = Blocks(Notice).Except(old).ToArray(), fetched = site.Fetched().Skip(before).ToArray();
+        Assert.NotEmpty(fetched);
+        Assert.All(fetched, hash => Assert.Contains(hash, changed));
         Assert.Equal(File.ReadAllText(Path.Combine(game, "Libera.xaml")), File.ReadAllText(Path.Combine(root, "Game", "Libera.xaml")));
         Assert.Equal("2", File.ReadAllText(Path.Combine(root, ".release")));
         Directory.Delete(game, true);

@@ -51,8 +51,9 @@ static class Publisher
             MemoryStream packed = new MemoryStream();
             using (GZipStream zip = new GZipStream(packed, CompressionMode.Compress)) zip.Write(raw, 0, raw.Length);
             byte[] block = packed.ToArray();
-            File.WriteAllBytes(Path.Combine(data, Hash(block) + ".bin"), block);
-            catalog.Append("B|" + Hash(block) + "|" + block.Length + "|" + raw.Length + "|" + Hash(raw) + "\n");
+            string hash = Hash(block);
+            File.WriteAllBytes(Path.Combine(data, hash + ".bin"), block);
+            catalog.Append("B|" + hash + "|" + block.Length + "|" + raw.Length + "|" + Hash(raw) + "\n");
         }
         string document = "Libera1|" + serial + "|" + Hash(files["Libera.exe"]) + "|" + Hash(files[@"Ashwatch_Data\Managed\Assembly-CSharp.dll"]) + "\n" + catalog;
         byte[] signature;
