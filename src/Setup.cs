@@ -1,7 +1,8 @@
 /*
  * Installs, repairs or updates the game from a catalog of files and compressed blocks, using the
  * Windows Forms dialog below. The catalog comes from an embedded resource, or in maintenance mode
- * from a Release object, and it fills the shared static lists. Plan checks the installed files and
+ * from a Release object, and it fills the shared static lists; uninstall reads the catalog that
+ * the last repair or update saved in the root, when there is one. Plan checks the installed files and
  * decides which blocks can be rebuilt from local data and which must be downloaded. Fetch then
  * downloads the missing blocks. Expand streams every block into a fresh staging folder and
  * verifies each file. The staging folder is swapped in for Game, and the old copy is moved aside
@@ -118,6 +119,10 @@ sealed class Setup : Form
     static string Cache => Path.Combine(root, "Downloads");
     static string Launcher => Path.Combine(Game, "Libera.exe");
     static string Marker => Path.Combine(root, ".libera-install");
+    /// <summary>
+    /// The catalog of the last repair or update, since the uninstaller copy embeds the first one.
+    /// </summary>
+    static string Applied => Path.Combine(root, ".catalog");
 
     static Stream Resource(string name) => Assembly.GetExecutingAssembly().GetManifestResourceStream(name);
     static void ReadCatalog() { using (StreamReader r = new StreamReader(Resource("Catalog"))) Catalog(r.ReadToEnd()); }
@@ -360,6 +365,8 @@ sealed class Setup : Form
         // Every cached block is deleted by hash. Blocks that were reused never had a cache file.
         foreach (Entry part in blocks) File.Delete(part.Local);
         if (!Directory.EnumerateFileSystemEntries(Cache).Any()) Directory.Delete(Cache);
+        // An install from the embedded catalog drops the one a repair or update saved.
+        if (maintenance) File.WriteAllText(Applied, release.Catalog); else File.Delete(Applied);
         if (!maintenance) Register(desktop);
         progress(100, maintenance ? repair ? "복구 완료   ·   " + damaged + "개 파일 복구" : "업데이트 완료   ·   로그인 화면을 여는 중" : "설치가 완료되었습니다.");
     }
@@ -410,6 +417,7 @@ sealed class Setup : Form
         // Without a matching marker in the resolved root, uninstall quietly does nothing.
         if (!File.Exists(Marker) || File.ReadAllText(Marker) != InstallMarker) return;
         if (MessageBox.Show("리베라 게임과 바로가기를 제거할까요?\n계정, 캐릭터와 개인 설정은 보존됩니다.", Product, MessageBoxButtons.YesNo) != DialogResult.Yes) return;
+        if (File.Exists(Applied)) Catalog(File.ReadAllText(Applied));
         Prepare();
         if (Directory.Exists(Game)) EraseKnown(Game);
         // Also removes .partial files left by an interrupted download.

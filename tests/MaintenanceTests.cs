@@ -50,12 +50,14 @@ public class MaintenanceTests : Sandbox
     }
 
     [Fact]
-    public void UpdateDownloadsOnlyTheChangedBlocks()
+    public void UpdateDownloadsOnlyTheChangedBlocksAndUninstallRemovesItsFiles()
     {
         string game = Site.Temp();
         string[] old = Blocks(Notice);
         Site.Copy(Path.Combine(Libera.Out, "game"), game);
         File.AppendAllText(Path.Combine(game, "Libera.xaml"), "<!-- serial 2 -->\n");
+        Directory.CreateDirectory(Path.Combine(game, "Extra"));
+        File.WriteAllText(Path.Combine(game, "Extra", "Patch.txt"), "added by serial 2");
         Assert.Equal(0, Assembly.Load("Publisher").EntryPoint.Invoke(null, new object[] { new[] { game, "2", site.Folder } }));
         int before = site.Fetched().Count;
         Assert.StartsWith("업데이트 완료", Maintain(false));
@@ -64,6 +66,11 @@ public class MaintenanceTests : Sandbox
         Assert.All(fetched, hash => Assert.Contains(hash, changed));
         Assert.Equal(File.ReadAllText(Path.Combine(game, "Libera.xaml")), File.ReadAllText(Path.Combine(root, "Game", "Libera.xaml")));
         Assert.Equal("2", File.ReadAllText(Path.Combine(root, ".release")));
+        // The uninstaller starts as Main does, from the catalog it embeds.
+        Libera.Call("ReadCatalog");
+        Libera.Answer("Yes", "OK");
+        Libera.Call("Remove");
+        Assert.False(Directory.Exists(Path.Combine(root, "Game")));
         Directory.Delete(game, true);
     }
 
