@@ -720,7 +720,8 @@ sealed class Setup : Form
                 if (buffer == null) buffer = new byte[20 * 1024 * 1024];
                 part.Reuse = LocalBlock(part, buffer, ct);
             }
-            if (!part.Reuse) fetchSize += part.Bytes;
+            // Blocks that share a hash are downloaded once, as in Fetch, so only the first counts.
+            if (!part.Reuse && blocks.First(p => !p.Reuse && p.Hash == part.Hash) == part) fetchSize += part.Bytes;
         }
     }
 
