@@ -124,6 +124,12 @@ sealed class Setup : Form
     /// </summary>
     static string Applied => Path.Combine(root, ".catalog");
 
+    /// <summary>
+    /// The blocks that Plan left to download. Skips reusable blocks and keeps one block per hash,
+    /// because identical blocks map to the same cache file.
+    /// </summary>
+    static IEnumerable<Entry> Missing => blocks.Where(e => !e.Reuse).GroupBy(e => e.Hash).Select(g => g.First());
+
     static Stream Resource(string name) => Assembly.GetExecutingAssembly().GetManifestResourceStream(name);
     static void ReadCatalog() { using (StreamReader r = new StreamReader(Resource("Catalog"))) Catalog(r.ReadToEnd()); }
 
@@ -230,10 +236,7 @@ sealed class Setup : Form
             // Matches the largest compressed block size that Catalog allows.
             web.MaxResponseContentBufferSize = 26214400;
             web.DefaultRequestHeaders.UserAgent.ParseAdd("LiberaInstaller/1.0");
-            // Skips reusable blocks and keeps one block per hash, because identical blocks map to
-            // the same cache file.
-            IEnumerable<Entry> queue = blocks.Where(e => !e.Reuse).GroupBy(e => e.Hash).Select(g => g.First());
-            Parallel.ForEach(queue, new ParallelOptions { MaxDegreeOfParallelism = 3, CancellationToken = ct }, part =>
+            Parallel.ForEach(Missing, new ParallelOptions { MaxDegreeOfParallelism = 3, CancellationToken = ct }, part =>
             {
                 Download(part, web, ct);
                 // The lock serialises the shared counter and the progress calls. Download progress
@@ -677,7 +680,6 @@ sealed class Setup : Form
     static void Plan(Action<int, string> progress, CancellationToken ct)
     {
         damaged = 0;
-        fetchSize = 0;
         int current = 0;
         long offset = 0, scanned = 0;
         bool existing = Directory.Exists(Game);
@@ -720,9 +722,8 @@ sealed class Setup : Form
                 if (buffer == null) buffer = new byte[20 * 1024 * 1024];
                 part.Reuse = LocalBlock(part, buffer, ct);
             }
-            // Blocks that share a hash are downloaded once, as in Fetch, so only the first counts.
-            if (!part.Reuse && blocks.First(p => !p.Reuse && p.Hash == part.Hash) == part) fetchSize += part.Bytes;
         }
+        fetchSize = Missing.Sum(p => p.Bytes);
     }
 
     static Stream Source(Entry part, byte[] reuse, CancellationToken ct)
