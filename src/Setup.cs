@@ -54,11 +54,11 @@ sealed class Setup : Form
         /// </summary>
         internal bool Reuse;
 
-        internal Entry(string[] c)
+        internal Entry(string[] fields)
         {
-            Hash = c[1];
-            Bytes = long.Parse(c[2]);
-            Name = c[3];
+            Hash = fields[1];
+            Bytes = long.Parse(fields[2]);
+            Name = fields[3];
         }
 
         /// <summary>
@@ -197,7 +197,7 @@ sealed class Setup : Form
         // Three attempts in total: after the first and second failures it waits 1200 ms and then
         // 2400 ms, and the third failure is rethrown. Waiting on the token's handle ends the pause
         // early on cancellation.
-        for (int a = 0; ; a++)
+        for (int attempt = 0; ; attempt++)
         {
             ct.ThrowIfCancellationRequested();
             try
@@ -218,8 +218,8 @@ sealed class Setup : Form
             catch (Exception)
             {
                 if (File.Exists(temp)) File.Delete(temp);
-                if (a >= 2) throw;
-                ct.WaitHandle.WaitOne(1200 * (a + 1));
+                if (attempt >= 2) throw;
+                ct.WaitHandle.WaitOne(1200 * (attempt + 1));
             }
         }
     }
@@ -273,11 +273,11 @@ sealed class Setup : Form
                         ct.ThrowIfCancellationRequested();
                         if (output == null)
                         {
-                            string out_file = Path.Combine(folder, files[current].Name);
-                            Directory.CreateDirectory(Path.GetDirectoryName(out_file));
+                            string path = Path.Combine(folder, files[current].Name);
+                            Directory.CreateDirectory(Path.GetDirectoryName(path));
                             // CreateNew works because the target is always a new staging folder,
                             // and it fails if a catalog name repeats.
-                            output = new FileStream(out_file, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                            output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
                             remain = files[current].Bytes;
                         }
                         if (remain > 0)
@@ -591,17 +591,17 @@ sealed class Setup : Form
         using (StringReader list = new StringReader(data))
             while (list.Peek() != -1)
             {
-                string[] c = list.ReadLine().Split('|');
-                if (c.Length < 4 || !IsDigest(c[1])) throw new InvalidDataException();
-                Entry entry = new Entry(c);
+                string[] fields = list.ReadLine().Split('|');
+                if (fields.Length < 4 || !IsDigest(fields[1])) throw new InvalidDataException();
+                Entry entry = new Entry(fields);
                 if (entry.Bytes <= 0 || entry.Bytes > 8589934592) throw new InvalidDataException();
-                if (c[0] == "F")
+                if (fields[0] == "F")
                 {
                     string name = entry.Name.Replace('/', '\\');
                     // Rejects rooted or duplicate paths, empty segments, segments with trailing
                     // spaces or dots, and invalid characters. It also rejects any path that does
                     // not resolve strictly inside Game, so a name like ..\x fails.
-                    if (c.Length != 4 || Path.IsPathRooted(name) || !names.Add(name) || name.Split('\\').Any(x => x.Length == 0 || x != x.TrimEnd(' ', '.') || x.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) || !Path.GetFullPath(Path.Combine(Game, name)).StartsWith(Game + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException();
+                    if (fields.Length != 4 || Path.IsPathRooted(name) || !names.Add(name) || name.Split('\\').Any(x => x.Length == 0 || x != x.TrimEnd(' ', '.') || x.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) || !Path.GetFullPath(Path.Combine(Game, name)).StartsWith(Game + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException();
                     entry.Name = name;
                     files.Add(entry);
                     installSize = checked(installSize + entry.Bytes);
@@ -611,8 +611,8 @@ sealed class Setup : Form
                     long raw = long.Parse(entry.Name);
                     // The raw block length is capped at 20971520, the size of the reuse buffer.
                     // The compressed size is capped at the HTTP buffer limit.
-                    if (c[0] != "B" || c.Length != 5 || !IsDigest(c[4]) || raw <= 0 || raw > 20971520 || entry.Bytes > 26214400) throw new InvalidDataException();
-                    entry.RawHash = c[4];
+                    if (fields[0] != "B" || fields.Length != 5 || !IsDigest(fields[4]) || raw <= 0 || raw > 20971520 || entry.Bytes > 26214400) throw new InvalidDataException();
+                    entry.RawHash = fields[4];
                     blocks.Add(entry);
                     downloadSize = checked(downloadSize + entry.Bytes);
                 }
@@ -633,9 +633,9 @@ sealed class Setup : Form
 
     static void CheckExisting(Entry file)
     {
-        string output = Path.Combine(Game, file.Name);
-        CheckDir(Path.GetDirectoryName(output));
-        if (File.Exists(output) && (File.GetAttributes(output) & FileAttributes.ReparsePoint) != 0) throw new IOException("게임 폴더의 연결 파일을 확인해 주세요.");
+        string path = Path.Combine(Game, file.Name);
+        CheckDir(Path.GetDirectoryName(path));
+        if (File.Exists(path) && (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) throw new IOException("게임 폴더의 연결 파일을 확인해 주세요.");
     }
 
     /// <summary>
@@ -651,12 +651,12 @@ sealed class Setup : Form
         {
             ct.ThrowIfCancellationRequested();
             Entry file = files[current++];
-            string output = Path.Combine(Game, file.Name);
+            string path = Path.Combine(Game, file.Name);
             // Only the first file is read from Offset; skip is reset to 0 for the files that
             // follow.
             int need = (int)Math.Min(file.Bytes - skip, count - filled);
-            if (!File.Exists(output)) return false;
-            using (FileStream input = File.OpenRead(output))
+            if (!File.Exists(path)) return false;
+            using (FileStream input = File.OpenRead(path))
             {
                 if (input.Length < skip + need) return false;
                 input.Position = skip;
