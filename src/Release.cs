@@ -7,6 +7,7 @@
  */
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Net;
 using System.Net.Http;
@@ -75,7 +76,7 @@ internal sealed class Release
         string[] rows = Catalog.Split('\n');
         // Field 3 becomes the case-insensitive name key and field 1 the expected hash; a duplicate
         // name or a row with fewer than four fields throws.
-        var files = System.Linq.Enumerable.ToDictionary(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(rows, row => row.StartsWith("F|", StringComparison.Ordinal)), row => row.Split('|')), f => f[3], f => f[1], StringComparer.OrdinalIgnoreCase);
+        var files = rows.Where(row => row.StartsWith("F|", StringComparison.Ordinal)).Select(row => row.Split('|')).ToDictionary(f => f[3], f => f[1], StringComparer.OrdinalIgnoreCase);
         foreach (string name in new[] { "Ashwatch.exe", "Libera.xaml", "Knight.png", "Mark.png", "UnityPlayer.dll" }) if (!files.ContainsKey(name) || Hash(Path.Combine(game, name)) != files[name]) return false;
         return true;
     }
